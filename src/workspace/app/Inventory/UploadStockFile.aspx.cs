@@ -481,7 +481,8 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
 
             cmd.CommandText = sqlStr;
             cmd.Connection = conn;
-            cmd.ExecuteNonQuery();
+            if (cmd.Parameters.Count > 0)
+                cmd.ExecuteNonQuery();
 
             if (temptable)
             {
@@ -507,7 +508,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
                 sbString.Append("FROM " + TMP_STOCK_FILE_CODE + " a ");
                 sbString.Append("LEFT JOIN " + TB_PRODUCTS + " b ");
                 sbString.Append("ON a.file_material_bar_code=b.ProductCode ");
-                sbString.Append("WHERE b.Deleted=0");
+                sbString.Append("AND b.Deleted=0");
 
                 DataTable dtCode = dbUtil.List(sbString.ToString(), conn);
 
@@ -552,7 +553,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
         sb.Append("FROM " + TMP_FILE + " a ");
         sb.Append("LEFT JOIN " + TB_PRODUCTS + " b ");
         sb.Append("ON a.file_material_bar_code=b.ProductBarCode ");
-        sb.Append("WHERE b.Deleted=0 ");
+        sb.Append("AND b.Deleted=0 ");
         sb.Append("GROUP BY a.file_material_bar_code");
 
         return dbUtil.List(sb.ToString(), conn);
