@@ -69,6 +69,11 @@ public class UploadStockFileTests : IDisposable
         Assert.Contains("<span id=\"TotalFileAmount\">11.00</span>", html);
         Assert.Contains("ไม่ได้ตั้งค่าการนับไว้ 1 ตัว", html);
         Assert.Matches("name=\"ButtonConfirm\"[^>]*disabled", html);
+
+        // a file of any name is read, and not left where the web server would run it
+        Assert.Contains("8850001 (M001)", Upload(Url(1), "8850001,2\n", "stock.aspx"));
+        WebException notServed = Assert.Throws<WebException>(() => Get(PageUrl.Replace("UploadStockFile.aspx", "StockFile/stock.aspx")));
+        Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)notServed.Response).StatusCode);
     }
 
     [Fact]
@@ -85,7 +90,9 @@ public class UploadStockFileTests : IDisposable
     [Fact]
     public void ConfirmsTheDailyCountAndReplacesItsRowsOnTheSameDay()
     {
-        string html = Confirm(Upload(Url(1), "8850001,3\nP002,8\n"), Url(1));
+        string preview = Upload(Url(1), "8850001,3\nP002,8\n");
+        Upload(PageUrl + "?ShopID=2&StaffID=2&StaffRoleID=1&LangID=1&StockType=1", "8850001,9\n");
+        string html = Confirm(preview, Url(1));
         Assert.Contains("window.opener.displayMaterial();window.close();", html);
         Assert.Equal("3|1|2.0000|3.0000|1,3|2|10.0000|8.0000|0", SavedCount(3, "CURDATE()"));
 
@@ -105,8 +112,30 @@ public class UploadStockFileTests : IDisposable
     {
         DateTime lastMonth = DateTime.Today.AddMonths(-1);
         string url = Url(3, "&Month=" + lastMonth.Month + "&Year=" + lastMonth.Year);
+        Exec("INSERT INTO document VALUES (3, 1, 1, CURDATE(), 2, 1); INSERT INTO docdetail (DocumentID, MaterialID, MaterialAmount) VALUES (3, 2, 5);");
         Confirm(Upload(url, "8850001,3\nP002,8\n"), url);
         Assert.Equal("5|1|2.0000|3.0000|1,5|2|10.0000|8.0000|0", SavedCount(5, "LAST_DAY(CURDATE() - INTERVAL 1 MONTH)"));
+    }
+
+    [Fact]
+    public void KeepsTheDailyCountWholeWhenItsDetailsCannotBeWritten()
+    {
+        Exec("CREATE TRIGGER refuse_detail BEFORE INSERT ON docdetail FOR EACH ROW SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT='refused'");
+        try
+        {
+            Assert.Contains("alert('refused');", Confirm(Upload(Url(1), "8850001,3\nP002,8\n"), Url(1)));
+            Assert.Equal(0L, new MySqlCommand("SELECT COUNT(*) FROM document WHERE DocumentTypeID=3", conn).ExecuteScalar());
+
+            Exec("DROP TRIGGER refuse_detail");
+            Confirm(Upload(Url(1), "8850001,3\nP002,8\n"), Url(1));
+            Exec("CREATE TRIGGER refuse_detail BEFORE INSERT ON docdetail FOR EACH ROW SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT='refused'");
+            Assert.Contains("alert('refused');", Confirm(Upload(Url(1), "8850001,5\nP002,7\n"), Url(1)));
+            Assert.Equal("3|1|2.0000|3.0000|1,3|2|10.0000|8.0000|0", SavedCount(3, "CURDATE()"));
+        }
+        finally
+        {
+            Exec("DROP TRIGGER IF EXISTS refuse_detail");
+        }
     }
 
     [Fact]
@@ -170,7 +199,7 @@ public class UploadStockFileTests : IDisposable
     }
 
     // Posts the form of html as a browser does: its hidden fields, the button pressed and the chosen file.
-    static string Post(string url, string html, string button, string file)
+    static string Post(string url, string html, string button, string file, string fileName = "stock.txt")
     {
         string boundary = "----form" + Guid.NewGuid().ToString("N");
         StringBuilder body = new StringBuilder();
@@ -179,7 +208,7 @@ public class UploadStockFileTests : IDisposable
         fields[button] = button;
         foreach (KeyValuePair<string, string> field in fields)
             body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + field.Key + "\"\r\n\r\n" + field.Value + "\r\n");
-        body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"FileUpload1\"; filename=\"" + (file == null ? "" : "stock.txt") + "\"\r\n");
+        body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"FileUpload1\"; filename=\"" + (file == null ? "" : fileName) + "\"\r\n");
         body.Append("Content-Type: text/plain\r\n\r\n" + file + "\r\n--" + boundary + "--\r\n");
 
         using (WebClient client = new WebClient { Encoding = Encoding.UTF8 })
@@ -189,9 +218,9 @@ public class UploadStockFileTests : IDisposable
         }
     }
 
-    static string Upload(string url, string file)
+    static string Upload(string url, string file, string fileName = "stock.txt")
     {
-        return Post(url, Get(url), "BtnUpload", file);
+        return Post(url, Get(url), "BtnUpload", file, fileName);
     }
 
     static string Confirm(string preview, string url)

@@ -58,13 +58,14 @@ namespace InventoryStockCount
             return DocumentId != 0;
         }
 
-        // Saves a new document of this type dated DocumentDate, with a detail row per material.
+        // Saves a new document of this type dated DocumentDate, with a detail row per material; nothing where a row fails.
         public bool SaveCountData(CDBUtil dbUtil, MySqlConnection conn, int staffId, List<Material> materials)
         {
+            MySqlTransaction transaction = conn.BeginTransaction();
             try
             {
                 MySqlCommand cmd = new MySqlCommand("INSERT INTO document (ShopID, DocumentTypeID, DocumentDate, DocumentStatus, StaffID) " +
-                    "VALUES (@shopId, @documentTypeId, @documentDate, " + DOCUMENT_STATUS_WORKING + ", @staffId)", conn);
+                    "VALUES (@shopId, @documentTypeId, @documentDate, " + DOCUMENT_STATUS_WORKING + ", @staffId)", conn, transaction);
                 cmd.Parameters.AddWithValue("@shopId", shopId);
                 cmd.Parameters.AddWithValue("@documentTypeId", documentTypeId);
                 cmd.Parameters.AddWithValue("@documentDate", DocumentDate.Date);
@@ -75,6 +76,7 @@ namespace InventoryStockCount
             }
             catch (Exception ex)
             {
+                transaction.Rollback();
                 RefResultText = ex.Message;
                 return false;
             }
@@ -83,6 +85,11 @@ namespace InventoryStockCount
             bool result = POSInventoryPOROModule.POSInventoryPOROModule.StockCount_AddDocDetail(dbUtil, conn, DocumentId, shopId,
                 materials.ConvertAll(m => m.MaterialId).ToArray(), materials.ConvertAll(m => m.MaterialCurrAmount).ToArray(),
                 materials.ConvertAll(m => m.MaterialAmount).ToArray(), materials.ConvertAll(m => m.MaterialUnitLargeId).ToArray(), false, ref resultText);
+
+            if (result)
+                transaction.Commit();
+            else
+                transaction.Rollback();
 
             RefResultText = resultText;
             return result;

@@ -18,12 +18,13 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
     public const int DAILY_STOCK = 1;
     public const int WEEKLY_STOCK = 2;
     public const int MONTHLY_STOCK = 3;
-    public const string TMP_STOCK_FILE_BARCODE = "tmp_stock_file_barcode";
-    public const string TMP_STOCK_FILE_CODE = "tmp_stock_file_code";
+    // staging tables of one shop's staff member, kept from the upload to the confirm
+    public string TMP_STOCK_FILE_BARCODE { get { return "tmp_stock_file_barcode_" + shopId + "_" + staffId; } }
+    public string TMP_STOCK_FILE_CODE { get { return "tmp_stock_file_code_" + shopId + "_" + staffId; } }
     public const string TB_PRODUCTS = "products";
     public const string TB_BARCODE_DETAIL = "barcodedetail";
-    public const string TMP_FILE = "tmp_stock_file_upload";
-    public const string TMP_STOCK = "tmp_stock_count";
+    public string TMP_FILE { get { return "tmp_stock_file_upload_" + shopId + "_" + staffId; } }
+    public string TMP_STOCK { get { return "tmp_stock_count_" + shopId + "_" + staffId; } }
     public const string COL_PRODUCT_ID = "ProductID";
     public const string COL_PRODUCT_NAME = "ProductName";
     public const string COL_MAT_ID = "material_id";
@@ -125,6 +126,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
     {
         bool reponse = false;
         string fileName = "";
+        string savedFileName = Guid.NewGuid() + ".txt"; // a name of its own, which the web server does not run
 
         HttpFileCollection uploadFiles = Request.Files;
 
@@ -137,7 +139,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
                 createDirectory();
                 
                 fileName = Path.GetFileName(file.FileName);
-                file.SaveAs(filePath + fileName);
+                file.SaveAs(filePath + savedFileName);
 
                 reponse = true;
             }
@@ -145,7 +147,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
 
             if (reponse)
             {
-                readFile(fileName);
+                readFile(savedFileName);
                 prearedFileTmp();
                 
                 getStock();
@@ -379,7 +381,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
                 dtStock = StockCardModule.WeeklyStockCountViewDetail(dbUtil, conn, dtColumn, shopId, fromDate, operationDate, 1, 1, 1, 1, "1");
                 break;
             case 3:
-                dtStock = StockCardModule.MonthlyStockCountViewDetail(dbUtil, conn, dtColumn, shopId, fromDate, toDate, 1, 1, 1, 1, "1");
+                dtStock = StockCardModule.MonthlyStockCountViewDetail(dbUtil, conn, dtColumn, shopId, new DateTime(year, month, 1), new DateTime(year, month, DateTime.DaysInMonth(year, month)), 1, 1, 1, 1, "1");
                 break;
         }
 
@@ -889,11 +891,17 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
     private void reAddDocDetail(int documentId, int[] materialId, decimal[] currAmount, decimal[] stockAmount, int[] unitLargeId)
     {
         string refResult = "";
+        MySqlTransaction transaction = conn.BeginTransaction();
         bool detailResult = POSInventoryPOROModule.POSInventoryPOROModule.StockCount_AddDocDetail(this.dbUtil, conn, documentId, shopId, materialId, currAmount, stockAmount, unitLargeId, true,ref refResult);
 
         if (!detailResult)
         {
+            transaction.Rollback();
             regisClientScript("alertSaveStock", "alert('" + refResult + "');");
+        }
+        else
+        {
+            transaction.Commit();
         }
     }
 
