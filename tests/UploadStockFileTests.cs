@@ -120,7 +120,8 @@ public class UploadStockFileTests : IDisposable
     [Fact]
     public void KeepsTheDailyCountWholeWhenItsDetailsCannotBeWritten()
     {
-        Exec("CREATE TRIGGER refuse_detail BEFORE INSERT ON docdetail FOR EACH ROW SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT='refused'");
+        const string refuseDetails = "CREATE TRIGGER refuse_detail BEFORE INSERT ON docdetail FOR EACH ROW SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT='refused'";
+        Exec(refuseDetails);
         try
         {
             Assert.Contains("alert('refused');", Confirm(Upload(Url(1), "8850001,3\nP002,8\n"), Url(1)));
@@ -128,7 +129,7 @@ public class UploadStockFileTests : IDisposable
 
             Exec("DROP TRIGGER refuse_detail");
             Confirm(Upload(Url(1), "8850001,3\nP002,8\n"), Url(1));
-            Exec("CREATE TRIGGER refuse_detail BEFORE INSERT ON docdetail FOR EACH ROW SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT='refused'");
+            Exec(refuseDetails);
             Assert.Contains("alert('refused');", Confirm(Upload(Url(1), "8850001,5\nP002,7\n"), Url(1)));
             Assert.Equal("3|1|2.0000|3.0000|1,3|2|10.0000|8.0000|0", SavedCount(3, "CURDATE()"));
         }
