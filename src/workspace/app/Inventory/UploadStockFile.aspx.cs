@@ -104,7 +104,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
 
             culture = new System.Globalization.CultureInfo(formatClass.CultureString);
 
-            filePath = Server.MapPath(@"StockFile\");
+            filePath = Server.MapPath(STOCK_DIR + @"\");
             
         }
         catch (Exception ex)
@@ -374,13 +374,13 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
 
         switch (stockType)
         {
-            case 1:
+            case DAILY_STOCK:
                 dtStock = StockCardModule.DailyStockCountViewDetail(dbUtil, conn, dtColumn, shopId, operationDate, 1, 1, 1, 1, "1");
                 break;
-            case 2:
+            case WEEKLY_STOCK:
                 dtStock = StockCardModule.WeeklyStockCountViewDetail(dbUtil, conn, dtColumn, shopId, fromDate, operationDate, 1, 1, 1, 1, "1");
                 break;
-            case 3:
+            case MONTHLY_STOCK:
                 dtStock = StockCardModule.MonthlyStockCountViewDetail(dbUtil, conn, dtColumn, shopId, new DateTime(year, month, 1), new DateTime(year, month, DateTime.DaysInMonth(year, month)), 1, 1, 1, 1, "1");
                 break;
         }
@@ -440,7 +440,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
             {
                 dr = dtTmpWithProduct.Rows[i];
                 
-                if(dr["ProductID"] != DBNull.Value)
+                if(dr[COL_PRODUCT_ID] != DBNull.Value)
                 {
                     sb.Append("(");
                     sb.Append(dr[COL_PRODUCT_ID] + ",");
@@ -711,13 +711,13 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
 
         switch (stockType)
         {
-            case 1:
+            case DAILY_STOCK:
                 saveDailyStock();
                 break;
-            case 2:
+            case WEEKLY_STOCK:
                 saveWeeklyStock();
                 break;
-            case 3:
+            case MONTHLY_STOCK:
                 saveMonthlyStock();
                 break;
         }
