@@ -112,10 +112,6 @@ namespace InventoryStockCount
 
     public class StockCountMonthly : StockCount
     {
-        public StockCountMonthly(int shopId) : this(shopId, DateTime.Today)
-        {
-        }
-
         // date is the month's last day, which the month's count document is dated.
         public StockCountMonthly(int shopId, DateTime date) : base(MONTHLY_STOCK_COUNT_DOCUMENT, shopId, date)
         {

@@ -369,7 +369,6 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
         dtColumn = StockCardModule.StockCountColumn(dbUtil, conn);
 
         DateTime fromDate = getFromDate();
-        DateTime toDate = getToDate();
         DateTime operationDate = getOperationDate();
 
         switch (stockType)
@@ -565,7 +564,6 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
     {
         prepareStockFilebarcode();
 
-        DataTable dt = new DataTable();
         StringBuilder sb = new StringBuilder();
 
         sb.Append("SELECT a.file_material_bar_code,");
@@ -577,10 +575,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
         sb.Append("LEFT JOIN " + TB_BARCODE_DETAIL + " b ");
         sb.Append("ON a.ProductID=b.ProductID");
 
-        dt = new DataTable();
-        dt = dbUtil.List(sb.ToString(), conn);
-            
-        return dt;
+        return dbUtil.List(sb.ToString(), conn);
     }
 
     private void prearedFileTmp()
@@ -688,12 +683,6 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
         cmd.ExecuteNonQuery();
     }
 
-    private DateTime getToDate()
-    {
-        DateTime today = DateTime.Now;
-        return new DateTime(today.Year, DateTime.Now.Month, DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month));
-    }
-
     private DateTime getFromDate()
     {
         DateTime today = DateTime.Now;
@@ -725,12 +714,9 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
 
     private void saveMonthlyStock()
     {
-        StockCountMonthly monthly = new StockCountMonthly(shopId);
-        
-        DateTime firstDay = new DateTime(year, month, 1);
         DateTime lastDay = new DateTime(year, month, DateTime.DaysInMonth(year, month));
 
-        monthly = new StockCountMonthly(shopId, lastDay);
+        StockCountMonthly monthly = new StockCountMonthly(shopId, lastDay);
         bool isApprove = monthly.CheckMonthlyDocIsApprove(this.dbUtil, this.conn);
 
         if (DateTime.Today >= lastDay)
@@ -778,10 +764,9 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
 
         DateTime lastTransfer = DateTime.Now;
         DateTime operationDate = getOperationDate();
-        DateTime firstDay = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
         bool checkTransfer = weekly.CheckTransferDocument(dbUtil, conn, shopId, ref lastTransfer);
 
-        bool checkMonthly = weekly.GetWorkingStockDocument(dbUtil, conn, operationDate);
+        weekly.GetWorkingStockDocument(dbUtil, conn, operationDate);
 
             if (checkTransfer)
             {
@@ -798,7 +783,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
 
                         if (weekly.DocumentId == 0)
                         {
-                            bool saveSuccess = weekly.SaveCountData(this.dbUtil, this.conn, System.Convert.ToInt32(staffId), lstMaterial);
+                            bool saveSuccess = weekly.SaveCountData(this.dbUtil, this.conn, staffId, lstMaterial);
 
                             if (!saveSuccess)
                             {
@@ -838,7 +823,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
 
         DateTime lastTransfer = DateTime.Now;
         bool checkTransfer = daily.CheckTransferDocument(dbUtil, conn, shopId, ref lastTransfer);
-        bool checkMonthly = daily.GetWorkingStockDocument(dbUtil, conn, getOperationDate());
+        daily.GetWorkingStockDocument(dbUtil, conn, getOperationDate());
 
             if (checkTransfer)
             {
@@ -856,7 +841,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
 
                         if (daily.DocumentId == 0)
                         {
-                            bool saveSuccess = daily.SaveCountData(this.dbUtil, this.conn, System.Convert.ToInt32(staffId), lstMaterial);
+                            bool saveSuccess = daily.SaveCountData(this.dbUtil, this.conn, staffId, lstMaterial);
 
                             if (!saveSuccess)
                             {
