@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Web.UI;
-using System.Web.Profile;
 using System.Text;
 using System.Data;
 using System.IO;
@@ -43,22 +42,6 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page, System.Web.
     public const string COL_FILE_AMOUNT = "file_amount";
     public const string STOCK_DIR = "StockFile";
     
-    protected DefaultProfile Profile
-    {
-        get
-        {
-            return (DefaultProfile)this.Context.Profile;
-        }
-    }
-
-    protected System.Web.HttpApplication ApplicationInstance
-    {
-        get
-        {
-            return this.Context.ApplicationInstance;
-        }
-    }
-
     POSMySQL.POSControl.CDBUtil dbUtil;
     MySqlConnection conn;
     FormatClass formatClass;
