@@ -12,7 +12,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// The page's jobs through the served page, as a browser posts them, and the rules that they rest on.
+// What the page does, through the served page as a browser posts it, and the rules that it rests on.
 // run.sh starts MariaDB and the web host and sets POS_URL.
 public class UploadStockFileTests : IDisposable
 {
